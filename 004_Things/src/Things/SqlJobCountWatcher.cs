@@ -8,6 +8,7 @@ namespace SqlDependsRereg
 		[STAThread]
 		static void Main(string[] args)
 		{
+			SqlDependency.Start("server=.;integrated security=sspi;database=pubs");
 			DisplayJobCount();
 			Console.WriteLine("Press Enter to to stop");
 			Console.ReadLine();
