@@ -82,7 +82,7 @@ namespace Tests
 
         public Child(string project, params string[] texts)
         {
-            process = Process.Start(new ProcessStartInfo("dotnet", "run --no-build --project " + project)
+            process = Process.Start(new ProcessStartInfo("dotnet", "run --project " + project)
             {
                 WorkingDirectory = AppContext.BaseDirectory + "../../../..",
                 RedirectStandardInput = true,
