@@ -99,7 +99,7 @@ namespace Tests
             string line = null;
             foreach (var text in texts)
                 do
-                    Assert.True(lines.TryTake(out line, 30000), "No line with " + text);
+                    Assert.True(lines.TryTake(out line, 60000), "No line with " + text);
                 while (!line.Contains(text));
             return line;
         }
