@@ -134,7 +134,8 @@ namespace SqlServer
                     string op = m.Groups[3].Value;
                     int.TryParse(m.Groups[4].Value, out int n);
                     Func<int, bool> selects = id => op == "" || (op == "=" ? id == n : id > n);
-                    if (notify != null)
+                    // SQL Server takes a subscription only on two-part names: dbo.jobs
+                    if (notify != null && m.Groups[2].Success)
                     {
                         subscriptions.Add((notify[0], Name(Regex.Match(notify[1], "(?i)service=\"?([^\";]+)").Groups[1].Value), selects));
                         Console.WriteLine("subscribed: " + sql);

@@ -26,7 +26,7 @@ namespace SqlDependsRereg
 		private static void DisplayJobCount()
 		{
 			SqlConnection con = new SqlConnection("server=.;integrated security=sspi;database=pubs");
-			SqlCommand com = new SqlCommand("Select job_id from jobs",con);
+			SqlCommand com = new SqlCommand("Select job_id from dbo.jobs",con);
 			SqlDependency dep = new SqlDependency(com);
 			dep.OnChange +=new OnChangeEventHandler(MyOnChange);
 			con.Open();
