@@ -70,8 +70,7 @@ namespace QNSecurity
             Console.WriteLine("Source " + e.Source);
             Console.WriteLine("Type " + e.Type);
             Console.WriteLine("Info " + e.Info);
-            Type callerType = caller.GetType();
-            Console.WriteLine(callerType);
+            Console.WriteLine(caller.GetType());
         }
     }
 }
