@@ -41,11 +41,11 @@ namespace SqlNotificationRequestEx
 
                 // Create a new notification request
                 // and bind it to the command
-                SqlNotificationRequest d = new SqlNotificationRequest();
-                d.Options = "service=MyService;local database=pubs";
-                d.Timeout = int.MaxValue;
-                d.UserData = Guid.NewGuid().ToString();
-                command.Notification = d;
+                SqlNotificationRequest request = new SqlNotificationRequest();
+                request.Options = "service=MyService;local database=pubs";
+                request.Timeout = int.MaxValue;
+                request.UserData = Guid.NewGuid().ToString();
+                command.Notification = request;
                 
                 connection.Open();
 
