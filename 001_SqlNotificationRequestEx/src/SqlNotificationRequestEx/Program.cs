@@ -59,9 +59,7 @@ namespace SqlNotificationRequestEx
  
                 // Create a thread to wait for notification.
                 // Thread begins executing immediately.
-                ThreadStart ts 
-                    = new ThreadStart(WaitForNotification);
-                Thread thread = new Thread(ts);
+                Thread thread = new Thread(WaitForNotification);
                 thread.Start();
             }
         }
